@@ -718,9 +718,9 @@ namespace Bridezo.BankView
             _logger.Debug("In LoadTransactionsIntoDB()");
             List<Transaction> brok_trans = ptr.BankOrCCTransactions;
             List<Transaction> invs_trans = ptr.InvsTransactions;
-            List<PositionInfo> posninfo = ptr.Positions;
+            List<Transaction> posninfo = ptr.Positions;
             List<SecurityInfo> securitiesinfo = ptr.Securities;
-            DateTime prevdtnd = ptr.sTransPeriodEnd_dtm;
+            string prevdtnd = ptr.sTransPeriodEnd_dtm;
 
             int inrt1 = 0;
             int inrt2 = 0;

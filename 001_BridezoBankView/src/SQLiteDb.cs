@@ -17,7 +17,7 @@ namespace Bridezo.BankView
 
             _dateformat = "yyyy-MM-dd";
 
-            string cstr = "Data Source=" + Config.AppSettings[AppElems.DatabaseInstance].ToLower() + "; FOREIGN KEYS=true";
+            string cstr = "Data Source=" + Config.AppSettings[AppElems.DatabaseInstance] + "; FOREIGN KEYS=true";
 
             _dbconn = new SQLiteConnection(cstr);
 

@@ -190,11 +190,11 @@ namespace Bridezo.BankViewUI
             get
             {
                 // Built once, on first read: the AccountType names whose integer values run from
-                // BANK to INVESTMENT inclusive.
+                // Banking to Investment inclusive.
                 if(_atcollection == null)
                 {
                     _atcollection = new ObservableCollection<string>();
-                    for (int i = (int)AccountType.BANK; i <= (int)AccountType.INVESTMENT; i++)
+                    for (int i = (int)AccountType.Banking; i <= (int)AccountType.Investment; i++)
                     {
                         _atcollection.Add(Enum.GetName(typeof(AccountType), i));
                     }
@@ -345,7 +345,7 @@ namespace Bridezo.BankViewUI
                     BankParams bp = _bvm.GetBankParams(_bankId);
                     // This also runs for existing banks, so the stored routing number becomes
                     // whatever RoutingNumber holds. That includes null when the field was left
-                    // empty for a non-BANK account.
+                    // empty for a non-Banking account.
                     bp.routing_nmbr = RoutingNumber; //User supplied bank case
                     _dbm.UpdateBankTable(bp);
 
@@ -366,8 +366,8 @@ namespace Bridezo.BankViewUI
                         AccountsDataView = LoadAccountsView(false, AccountType.ALL);  //refresh view
                         // The transaction filter's banking and investment account lists are
                         // refreshed as well, so the new account appears there.
-                        TransactionFilterViewModel.TheObject.BankAccntsDataView = LoadAccountsView(true, AccountType.ALL_BANKING);
-                        TransactionFilterViewModel.TheObject.InvsAccntsDataView = LoadAccountsView(true, AccountType.INVESTMENT);
+                        TransactionFilterViewModel.TheObject.BankAccntsDataView = LoadAccountsView(true, AccountType.B_AND_CC);
+                        TransactionFilterViewModel.TheObject.InvsAccntsDataView = LoadAccountsView(true, AccountType.Investment);
 
                         // Clearing the form fields before AccountAddedEvent means handlers see an
                         // empty form. BankRowView and _bankId keep their values.
@@ -411,9 +411,9 @@ namespace Bridezo.BankViewUI
             msgs += string.IsNullOrEmpty(AccountTypeName) ? "Account Type is not specified\n" : null;
 
             //If banking account type then require that routing number be present. It is required to access OFX banking services.
-            if(AccountTypeName == Enum.GetName(typeof(AccountType), AccountType.BANK))
+            if(AccountTypeName == Enum.GetName(typeof(AccountType), AccountType.Banking))
             {
-                // Only checked when the type is BANK. Other types accept any routing number,
+                // Only checked when the type is Banking. Other types accept any routing number,
                 // including an empty one.
                 if(string.IsNullOrEmpty(RoutingNumber))
                 {
@@ -450,7 +450,7 @@ namespace Bridezo.BankViewUI
             // most the placeholder row.
             if (_dvBanks == null || _dvBanks.Count < 2)
             {
-                DataTable dtBanks = _dbm.GetAllBankProfiles(false);
+                DataTable dtBanks = (DataTable)_dbm.GetAllBankProfiles(false);
                 DataRow dr = dtBanks.NewRow();
                 dr[0] = USERSUPPLIEDBANK;
                 // The placeholder row has only column 0 set. Sorting by Name places it among the

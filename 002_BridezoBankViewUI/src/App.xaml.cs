@@ -8,6 +8,7 @@
  * down.
  */
 using Bridezo.BankView;
+using Bridezo.BankViewSupplemental;
 using log4net;
 using log4net.Config;
 using System;
@@ -352,8 +353,8 @@ namespace Bridezo.BankViewUI
 				// The file is handed to the view model before its folder is saved.
 				TransactionFilterViewModel.TheObject.ReadOFXFilePreProcess(dialog.FileName);
 				System.IO.FileInfo fi = new System.IO.FileInfo(dialog.FileName);
-				// Stores the chosen file's folder under UserStartUpDirectory.
-				Config.AppSettings[AppElems.UserStartUpDirectory] = fi.DirectoryName;
+				// Stores the chosen file's folder under OfxFileDirectory.
+				Config.AppSettings[AppElems.OfxFileDirectory] = fi.DirectoryName;
 			}
 			else
 			{

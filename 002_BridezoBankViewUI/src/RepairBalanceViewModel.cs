@@ -120,7 +120,7 @@ namespace Bridezo.BankViewUI
 			string query;
 			// Only the second value of the first suppression row is used as the filter query; a
 			// null grid means no filter is passed.
-			List<string[]> suppressgrid = Config.TransactionSuppress.GetTransactionSupressVals(ap.AccountId, TransSuprsAttribs.querystring);
+			List<string[]> suppressgrid = Config.TransactionSuppress.GetTransactionSupressVals(ap.AccountId, TransSuprsAttribs.no_balance);
 			if (suppressgrid != null)
             {
 				query = suppressgrid[0][1];

@@ -91,11 +91,11 @@ namespace Bridezo.BankViewUI
                 _cachedBeginDate = BeginDate;
                 _cachedEndDate = EndDate;
 
-                BankAccntsDataView = LoadAccountsView(true, AccountType.Bank);
-                BankTransTypesDataView = LoadTransTypeView(AccountType.Bank);
+                BankAccntsDataView = LoadAccountsView(true, AccountType.B_AND_CC);
+                BankTransTypesDataView = LoadTransTypeView(AccountType.B_AND_CC);
                 // The sum goes out into the field, which bypasses the property setter, so the next
                 // line assigns it through BankSum to raise the change notification.
-                BankTrnsactnDataView = GetSelectedTransactionsDataView(AccountType.Bank, out _banksum);
+                BankTrnsactnDataView = GetSelectedTransactionsDataView(AccountType.B_AND_CC, out _banksum);
                 BankSum = _banksum;
                 InvsAccntsDataView = LoadAccountsView(true, AccountType.Investment);
                 // Only banks whose OfxFail column is 0 and whose isActive column is 1 stay
@@ -118,7 +118,7 @@ namespace Bridezo.BankViewUI
                 {
                     if ((string)x == "B")
                     {
-                        BankTrnsactnDataView = GetSelectedTransactionsDataView(AccountType.Bank, out _banksum);
+                        BankTrnsactnDataView = GetSelectedTransactionsDataView(AccountType.B_AND_CC, out _banksum);
                         BankSum = _banksum;
                     }
                     else
@@ -577,7 +577,7 @@ namespace Bridezo.BankViewUI
         /// </summary>
         public async Task DownloadPreProcess(string param)
         {
-            AccountType type = (param == "B") ? AccountType.Bank : AccountType.Investment;
+            AccountType type = (param == "B") ? AccountType.B_AND_CC : AccountType.Investment;
 
             _dwnldAccountType = type;
 
@@ -702,7 +702,7 @@ namespace Bridezo.BankViewUI
                 InvsTickersDataView = LoadTickersView(null);
             }else
             {
-                BankTransTypesDataView = LoadTransTypeView(AccountType.Bank);
+                BankTransTypesDataView = LoadTransTypeView(AccountType.B_AND_CC);
             }
         }
 
@@ -878,7 +878,7 @@ namespace Bridezo.BankViewUI
                 // message below and keeps the old view.
                 if(dt.Rows.Count>0)
                 {
-                    SuppressRows(dt, tnsp, TransSuprsAttribs.OnDisplay);
+                    SuppressRows(dt, tnsp, TransSuprsAttribs.no_display);
                 }
 
                 if (dt.Rows.Count > 0)

@@ -31,7 +31,7 @@ namespace Bridezo.BankViewUI
 			// Shuts down the whole application whatever parameter the command receives.
 			_closeApplication = new CommandDelegate((x) => { System.Windows.Application.Current.Shutdown(); });
 
-			string dbname = Config.AppSettings[AppElems.DefaultBankDataBase];
+			string dbname = Config.AppSettings[AppElems.DatabaseName];
 
 			// _dbname is static, so each new view model writes the same shared name from config
 			// again.
@@ -93,9 +93,9 @@ namespace Bridezo.BankViewUI
 
 		public string GetFileLoadDirectory()
         {
-			// Falls back to the program data folder when the CSV download setting is null or
+			// Falls back to the program data folder when the OFX file folder setting is null or
 			// empty.
-			string directory = Config.AppSettings[AppElems.CsvDownload];
+			string directory = Config.AppSettings[AppElems.OfxFileDirectory];
 			if (string.IsNullOrEmpty(directory))
 			{
 				directory = BV_Utilities.PROGRAM_DATA_FOLDER;
@@ -169,7 +169,7 @@ namespace Bridezo.BankViewUI
 
 		protected DataView LoadTransTypeView(AccountType accnt_type)
         {
-			DataTable dt_trans_type = _dbm.GetTrnsactnColValues(TransactionCols.transcode, accnt_type);
+			DataTable dt_trans_type = _dbm.GetTrnsactnColValues(TransactionCols.TRNSTYPE, accnt_type);
 			// Every transaction code row starts out selected.
 			return CreateDataViewSelectColFromTable(dt_trans_type, true);
         }
