@@ -115,6 +115,10 @@ namespace Bridezo.BankView
                     sbmsg.AppendLine(" database insert failed for " + bp.fi_name);
                     success = false;
                 }
+                else
+                {
+                    UpdateBankHash(bp.BankId);
+                }
             }
             else
             {

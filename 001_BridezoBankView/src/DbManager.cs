@@ -1256,7 +1256,8 @@ namespace Bridezo.BankView
                 string comboqry = tcostr1 + ";  " + tcostr2 + "; ";
 
 
-                retCode = ExecuteSqlTransaction(comboqry);
+                // both statements change a row per transaction; count the transactions once
+                retCode = ExecuteSqlTransaction(comboqry) < 0 ? -1 : nmbrTrnsRows;
 
             }
 

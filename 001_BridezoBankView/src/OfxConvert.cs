@@ -43,7 +43,7 @@ namespace Bridezo.BankView
             if (string.IsNullOrEmpty(outFileName))
             {
                 FileInfo info = new FileInfo(filename);
-                outFileName = info.DirectoryName + @"\" +Path.GetFileNameWithoutExtension(info.Name) + "_XML.xml";
+                outFileName = Path.Combine(info.DirectoryName, Path.GetFileNameWithoutExtension(info.Name) + "_XML.xml");
             }
             
             // Write String to file

@@ -613,7 +613,7 @@ namespace Bridezo.BankView
                       {
                         XElement stmttrn = elem.Elements("STMTTRN").First();
                         ReadNodeSTMTTRN(stmttrn, it);
-                        it.subaccntfund = elem.Element("SUBACCTFUND").Name.LocalName;
+                        it.subaccntfund = elem.Element("SUBACCTFUND").Value;
                     }
                     else     // Invest Buy  Invest Sell   Invest Income
                       {

@@ -664,11 +664,12 @@ namespace Bridezo.BankViewUI
 
                 Tuple<int, AccountParams> impRet = await Task.Run(()=> { return _bvm.ProcessOfxFile(transactionsXMLFile, _progress); });
 
-                // The type comes from the file's matched account, so a bank file refreshes the
-                // bank views even if the investment tab was used last.
-                _dwnldAccountType = impRet.Item2.AccntType;
                 if (impRet.Item1 > 0)
                 {
+                    // The type comes from the file's matched account, so a bank file refreshes the
+                    // bank views even if the investment tab was used last. An unknown bank or
+                    // account has no account, and its message stays on the progress window.
+                    _dwnldAccountType = impRet.Item2.AccntType;
                     UpdateViews();
                 }
 
