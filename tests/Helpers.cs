@@ -43,14 +43,25 @@ namespace Bridezo.BankView.Tests
         }
 
         /// <summary>A copy of a test OFX file in a folder of its own, for the given Org and account id.</summary>
-        public static string OfxFile(string name, string org, string acctid)
+        public static string OfxFile(string name, string org, string acctid, params (string from, string to)[] edits)
         {
             string dir = Path.Combine(Path.GetTempPath(), "bankview-ofx-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             string text = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", name));
             string path = Path.Combine(dir, name);
-            File.WriteAllText(path, text.Replace("TESTORG", org).Replace("TESTACCT", acctid));
+            text = text.Replace("TESTORG", org).Replace("TESTACCT", acctid);
+            foreach (var (from, to) in edits) text = text.Replace(from, to);
+            File.WriteAllText(path, text);
             return path;
+        }
+
+        /// <summary>A new account of its own bank, loaded with a test OFX file and its balance initialised.</summary>
+        public static AccountParams LoadedAccount(string file, AccountType type, decimal balance)
+        {
+            string org = Unique("ORG"), acct = Unique("ACC");
+            AccountParams ap = AddBankAndAccount(org, acct, type);
+            Assert.Equal(1, WithInitBalance(balance, () => LoadOfxFile(OfxFile(file, org, acct), new List<string>())));
+            return ap;
         }
 
         /// <summary>As TransactionFilterViewModel.ReadOFXFilePreProcess: convert, then process.</summary>

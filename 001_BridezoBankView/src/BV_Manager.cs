@@ -200,6 +200,7 @@ namespace Bridezo.BankView
                         _logger.Info(msg);
                         FillAccountHash();
                         Config.AddAccount(ap);
+                        Config.AddTransactionSuppress(ap);
                         Config.WriteConfig();
                         success = true;
                     }
@@ -691,9 +692,9 @@ namespace Bridezo.BankView
                 bool noBalCheck;
                 bool.TryParse(Config.Accounts[ap.AccountId, AccountElems.NoBalanceCheck], out noBalCheck);
 
-                // B_AND_CC (bank and credit card accounts) give balance accounts within the request;
+                // bank and credit card accounts (B_AND_CC) give a balance within the reply;
                 // other account types do not provide a balance check
-                if (ap.AccntType == AccountType.B_AND_CC && prevcalculbal != bal && !noBalCheck)
+                if ((ap.AccntType == AccountType.Banking || ap.AccntType == AccountType.CreditCard) && prevcalculbal != bal && !noBalCheck)
                 {
                     string m = $"Calculated balance ({prevcalculbal}) not equal to OFX given balance ({bal}). Effecting Balance Repair";
                     _logger.Info(m);
