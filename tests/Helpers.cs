@@ -28,17 +28,29 @@ namespace Bridezo.BankView.Tests
             return progress;
         }
 
-        public static AccountParams AddBankAndAccount(string org, string acctid, AccountType type,
-            string url = null, string logon = null, string password = null)
+        public static AccountParams AddBankAndAccount(string org, string acctid, AccountType type)
         {
-            BankParams bp = new BankParams { fi_name = org + " Bank", org = org, fid = "1001", ofxurl = url, routing_nmbr = "123456789" };
+            BankParams bp = AddBank(org, "1001", null);
+            return AddAccount(bp, acctid, type, null, null, acctid, new List<string>());
+        }
+
+        public static BankParams AddBank(string org, string fid, string url)
+        {
+            BankParams bp = new BankParams { fi_name = org + " Bank", org = org, fid = fid, ofxurl = url, routing_nmbr = "123456789" };
             Assert.True(BV_Manager.TheObject.AddBank(bp));
+            return bp;
+        }
+
+        /// <summary>The account part of AccountsViewModel.AddAccount; an empty OFX account id is looked up.</summary>
+        public static AccountParams AddAccount(BankParams bp, string number, AccountType type, string logon, string password,
+            string ofxid, List<string> messages)
+        {
             AccountParams ap = new AccountParams
             {
-                AccntName = org + " " + type, BankId = bp.BankId, AccntNmbr = acctid, OfxAccntId = acctid,
+                AccntName = bp.org + " " + type + " " + number, BankId = bp.BankId, AccntNmbr = number, OfxAccntId = ofxid,
                 UserId = logon, Pswrd = password, AccntTypeName = type.ToString()
             };
-            Assert.True(BV_Manager.TheObject.AddAccount(ap, Progress(new List<string>())));
+            Assert.True(BV_Manager.TheObject.AddAccount(ap, Progress(messages)));
             return BV_Manager.TheObject.GetAccountParams(ap.AccountId);
         }
 
@@ -75,13 +87,15 @@ namespace Bridezo.BankView.Tests
         /// Answers the first load's BVM_InitBalanceEvent as the Repair Balance window does, with the
         /// ending balance the user enters; returns how often it was raised.
         /// </summary>
-        public static int WithInitBalance(decimal balance, Action action)
+        public static int WithInitBalance(decimal balance, Action action) => WithInitBalance(ap => balance, action);
+
+        public static int WithInitBalance(Func<AccountParams, decimal> balance, Action action)
         {
             int raised = 0;
             Action<AccountParams, int[]> handler = (ap, rows) =>
             {
                 raised++;
-                Assert.Equal(0, DbManager.TheObject.InitializeBalance(ap, balance, null, out DateTime lastdt, out rows[0]));
+                Assert.Equal(0, DbManager.TheObject.InitializeBalance(ap, balance(ap), null, out DateTime lastdt, out rows[0]));
             };
             BV_Manager.TheObject.BVM_InitBalanceEvent += handler;
             try { action(); }
