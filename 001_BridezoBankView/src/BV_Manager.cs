@@ -84,6 +84,7 @@ namespace Bridezo.BankView
                 bp = GetBankParams(bankid);
                 _ofxtrans.GetBankProfile(bp);
                 _ofxtrans.WriteOFXRequestResponse = origsetting;
+                filename = BV_Utilities.PROGRAM_DATA_FOLDER;
                 success = true;
             }
             catch (Exception e)
@@ -360,7 +361,7 @@ namespace Bridezo.BankView
                 if (apchngrqst)
                 {
                     rowsaffcted = _dbm.UpdateAccount(apres);
-                    object[][] updAccntRow = _dbm.GetAccountsArray(apres, new AccountCols[] { AccountCols.ACCOUNT_ID, AccountCols.IS_ACTIVE }, AccountType.ALL);
+                    object[][] updAccntRow = _dbm.GetAccountsArray(apres, new AccountCols[] { AccountCols.ACCOUNT_ID }, AccountType.ALL);
                     AddDataRowToAccntHash(updAccntRow[0]);
                 }
 

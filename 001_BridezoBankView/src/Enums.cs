@@ -21,7 +21,8 @@ namespace Bridezo.BankView
         Database_Dev = 4,
         DatabaseInstance = 5,
         QuickenVersion = 6,
-        OfxFileDirectory = 7
+        OfxFileDirectory = 7,
+        BankDirectoryUrl = 8
     }
 
     public enum AccountElems

@@ -79,7 +79,7 @@ namespace Bridezo.BankView
   
             BankParams bp = null;
 
-            string url = "https://www.ofxhome.com/api.php?";
+            string url = Config.AppSettings[AppElems.BankDirectoryUrl];
             HttpWebRequest httpReqst = CreateHttpReq(url + termparm, "POST", "", null);
             string response = GetHttpResponse(httpReqst);
 
