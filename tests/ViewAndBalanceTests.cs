@@ -37,9 +37,11 @@ namespace Bridezo.BankView.Tests
             DataTable dt = Bank(both, out decimal sum);
             Assert.Equal(new[] { "B3", "C2", "B2", "C1", "B1" }, Ids(dt));
             Assert.Equal(1184.30m, sum);
-            Assert.Equal(new[] { "Account", "TrnsID", "sDate", "Description", "Transaction Type", "Amount", "Check Nmbr", "Balance", "Date" },
+            // the rows carry their account id, which the transaction row's context menu reads
+            Assert.Equal(new[] { "Account", "TrnsID", "AccountID", "sDate", "Description", "Transaction Type", "Amount", "Check Nmbr", "Balance", "Date" },
                 dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
             Assert.Equal(new DateTime(2026, 11, 20), dt.Rows[0]["Date"]);
+            Assert.Equal((long)bank.AccountId, dt.Rows[0]["AccountID"]);
             Assert.Equal("BOOK SHOP", dt.Rows[1]["Description"]);
 
             Assert.Equal(new[] { "C2", "C1" }, Ids(Bank(new List<int> { cc.AccountId }, out sum)));

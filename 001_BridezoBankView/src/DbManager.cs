@@ -835,7 +835,8 @@ namespace Bridezo.BankView
         public DataTable GetStartingShareBalanceTable()
         {
             StringBuilder sb = new StringBuilder();
-            sb.Append("select a.Accnt_Name, t.TrnsDate, t.TrsnType,s.SecurityType,s.Ticker, b.IsFirstTrnsIdInit, b.StartingShares ");
+            sb.Append("select a.Accnt_Name, t.TrnsDate, t.TrsnType,s.SecurityType,s.Ticker, b.IsFirstTrnsIdInit, b.StartingShares, ");
+            sb.Append("b.AccountID, b.SecID, b.SecIdType ");
             sb.Append("from StartingShareBalance as b ");
             sb.Append("inner join Transactions as t on b.FirstTrnsID = t.TrnsID and t.AccountID=b.AccountID ");
             sb.Append("inner join Accounts as a on a.AccountID = t.AccountID  ");
@@ -846,6 +847,22 @@ namespace Bridezo.BankView
             string qry = sb.ToString();
             return this.getDbTable(qry);
 
+        }
+
+        public int UpdateStartingShares(int accountId, string secId, string secIdType, decimal startingShares)
+        {
+            DbCommand dbcomm = this.dbconn.CreateCommand();
+            dbcomm.CommandText = "update StartingShareBalance set StartingShares = @shares " +
+                                 "where AccountID = @accountid and SecID = @secid and SecIdType = @secidtype";
+            foreach (var (name, value) in new (string, object)[] { ("@shares", startingShares), ("@accountid", accountId),
+                                                                   ("@secid", secId), ("@secidtype", secIdType) })
+            {
+                DbParameter param = dbcomm.CreateParameter();
+                param.ParameterName = name;
+                param.Value = value;
+                dbcomm.Parameters.Add(param);
+            }
+            return dbcomm.ExecuteNonQuery();
         }
 
         private bool IgnoreTransaction(int accountId, string transactionId)
@@ -944,6 +961,7 @@ namespace Bridezo.BankView
 
             qry.Append(" select a.Accnt_Name as 'Account',");
             qry.Append(" t.TrnsID,");
+            qry.Append(" t.AccountID,");
             qry.Append(" t.TrnsDate as 'Date',");
 
             string sumfield;

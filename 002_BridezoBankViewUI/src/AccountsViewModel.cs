@@ -134,8 +134,8 @@ namespace Bridezo.BankViewUI
             {
                 _bankrowview = value;
                 // Column 0 holds the bank name. The placeholder row has only this column set,
-                // which is why it takes the else branch.
-                string nameval = (string)_bankrowview[0];
+                // which is why it takes the else branch; so does a cleared selection (null).
+                string nameval = _bankrowview == null ? USERSUPPLIEDBANK : (string)_bankrowview[0];
                 if (nameval != USERSUPPLIEDBANK)
                 {
                     this.BankName = nameval;
@@ -335,6 +335,9 @@ namespace Bridezo.BankViewUI
                         // The new bank's id is read back from bp after AddBank returns, and is
                         // then used by GetBankParams and by the account.
                         _bankId = bp.BankId;
+                        // The new bank is offered in the bank list from now on.
+                        _dvBanks = null;
+                        FillBanksDataView();
                     }
                     msgs += "\n\n";
                 }

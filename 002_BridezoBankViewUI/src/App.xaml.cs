@@ -165,9 +165,9 @@ namespace Bridezo.BankViewUI
 		/// <param name="sender"></param>
 		/// <param name="args"></param>
 		/// <remarks>
-		/// Note that this works regardless of the shutdown "Mode". The default shutdown mode is:
-		/// Mode = ShutdownMode.OnLastWindowClose
-		/// 
+		/// Note that this works regardless of the shutdown "Mode". App.xaml sets
+		/// ShutdownMode.OnMainWindowClose: the Repair Balance and Control Panel windows only hide
+		/// when closed, so the last window never closes.
 		/// </remarks>
 		private void AppExitHandler(object sender, ExitEventArgs args)
 		{

@@ -59,9 +59,9 @@ namespace Bridezo.BankViewUI
 		{
 			set
 			{
-				// Column 8 of the row's item array holds the account id; no other column of the
-				// row is read.
-				int acntid = Convert.ToInt32(value.Row.ItemArray[8]);
+				// The row's AccountID column holds the account id; no other column of the row is
+				// read.
+				int acntid = Convert.ToInt32(value.Row["AccountID"]);
 				_ap = BV_Manager.TheObject.GetAccountParams(acntid);
 				BalanceAccountName = _ap.AccntName;
 				OnPropertyChanged("BalanceDataRowView");

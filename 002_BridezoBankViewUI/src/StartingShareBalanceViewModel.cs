@@ -1,7 +1,8 @@
 /*
  * Lazily created single view model for the starting share balance grid. It loads that table once
- * through _dbm and exposes it as a DataView, along with a save command.
+ * through _dbm and exposes it as a DataView, along with a save command that writes edited rows back.
  */
+using System;
 using System.Data;
 using System.Windows.Input;
 
@@ -38,9 +39,21 @@ namespace Bridezo.BankViewUI
             get{ return _saveSSBdvCMD; }
         }
 
+        /// <summary>
+        /// Writes each edited Starting Shares value; a row that fails SSB_ValidationRules (a
+        /// stock's shares must be whole) keeps its error and is not written.
+        /// </summary>
         private void SaveSSB_Dataview(object o)
         {
-            
+            foreach (DataRow dr in _dataviewSSB.Table.Rows)
+            {
+                if (dr.RowState == DataRowState.Modified && !dr.HasErrors)
+                {
+                    _dbm.UpdateStartingShares(Convert.ToInt32(dr["AccountID"]), (string)dr["SecID"], (string)dr["SecIdType"],
+                        (decimal)dr["StartingShares"]);
+                    dr.AcceptChanges();
+                }
+            }
         }
     }
 }

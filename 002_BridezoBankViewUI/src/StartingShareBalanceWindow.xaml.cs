@@ -4,10 +4,8 @@
  * every later call. The Save button's Command runs the view model's SaveSSBdvCMD, and its Click
  * runs SaveSSBData.
  */
-using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 
 namespace Bridezo.BankViewUI
 {
@@ -33,21 +31,12 @@ namespace Bridezo.BankViewUI
         }
 
         /// <summary>
-        /// Runs on the Save button's Click event, in addition to the button's Command binding.
+        /// Runs on the Save button's Click event, before the button's Command: commits the cell
+        /// being edited, so that the command saves its value too.
         /// </summary>
         public void SaveSSBData(object sender, RoutedEventArgs args)
         {
-            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(dgtcSBB); i++)
-            {
-                Visual childVisual = (Visual)VisualTreeHelper.GetChild(dgtcSBB, i);
-                Type type = childVisual.GetType();
-                if (type == typeof(TextBox))
-                {
-                    if (((TextBox)childVisual).Name == "textboxSSB")
-                    {
-                    }
-                }
-            }
+            datagridStartingShrBalance.CommitEdit(DataGridEditingUnit.Row, true);
         }
     }
 }

@@ -899,7 +899,7 @@ namespace Bridezo.BankViewUI
         }
 
         /// <summary>
-        /// TrnsID and sDate are always listed. A string column is listed when no row holds a value
+        /// TrnsID, AccountID and sDate are always listed. A string column is listed when no row holds a value
         /// other than "-", because null values fail NOT LIKE as well. A double or decimal column is
         /// listed when no row is non-zero; for example, a Fee column of all 0 values ends up
         /// hidden. Other column types are never listed.
@@ -910,6 +910,7 @@ namespace Bridezo.BankViewUI
 
             // Behavior not pertinent to Date or ID columns
             hidecols.Add("TrnsID"); 
+            hidecols.Add("AccountID");
             hidecols.Add("sDate");
 
             foreach (DataColumn dCol in dt.Columns)

@@ -2,7 +2,7 @@
  * Base for view models that share the manager singletons, a static database name from config and a
  * message event. Derived classes build DataViews from DbManager tables and can append a Boolean
  * "Selected" column, whose index is recorded in SelectColIndex for binding. The profile methods
- * read an id from a fixed column of a grid row, call a manager and report success or failure
+ * read the account id from the AccountID column of a grid row, call a manager and report success or failure
  * through DisplayMessageEvent.
  */
 using log4net;
@@ -105,8 +105,8 @@ namespace Bridezo.BankViewUI
 		
 		public void GetBankProfile(DataRowView rowview)
 		{
-			// Column 17 of the row holds the bank id.
-			int bankid = Convert.ToInt32(rowview.Row.ItemArray[17]);
+			// The row's AccountID column holds the account id, whose bank is profiled.
+			int bankid = _bvm.GetAccountParams(Convert.ToInt32(rowview.Row["AccountID"])).BankId;
 			string dest = null;
 			bool success = _bvm.GetBankProfile(bankid, out dest);
 			// Invoked without a null check, so a DisplayMessageEvent subscriber must exist before
@@ -119,9 +119,9 @@ namespace Bridezo.BankViewUI
 
 		public void GetAccountProfile(DataRowView rowview)
 		{
-			// Column 26 holds the account id; the success message names the program data folder
-			// because WriteAccountInfo returns no path.
-			int acntid = Convert.ToInt32(rowview.Row.ItemArray[26]); 
+			// The AccountID column holds the account id; the success message names the program
+			// data folder because WriteAccountInfo returns no path.
+			int acntid = Convert.ToInt32(rowview.Row["AccountID"]);
 			bool success = _ofxTrans.WriteAccountInfo(acntid);
 			DisplayMessageEvent((success ?
 				"Profile Downloaded to " + BV_Utilities.PROGRAM_DATA_FOLDER :
