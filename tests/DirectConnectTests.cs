@@ -27,7 +27,7 @@ namespace Bridezo.BankView.Tests
 
             Assert.Contains("Signon Validated for " + inv.AccntName, msgs);
             Assert.Contains("Account " + chk.AccntName + " Added", msgs);
-            Assert.Equal("CHK-" + bank.Acct, chk.OfxAccntId);
+            Assert.Equal(("12345", "CHK-" + bank.Acct), (chk.AccntNmbr, chk.OfxAccntId));
             Assert.Equal("CC-" + bank.Acct, cc.OfxAccntId);
             BankParams stored = BV_Manager.TheObject.GetBankParams(bp.BankId);
             Assert.Equal(("0", "xml", "xml"), (stored.ofxfail, stored.rqstfrmt, stored.replyfrmt));

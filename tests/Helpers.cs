@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using Bridezo.BankViewSupplemental;
@@ -109,6 +110,15 @@ namespace Bridezo.BankView.Tests
             tp.AccountType = ap.AccntType == AccountType.Investment ? AccountType.Investment : AccountType.B_AND_CC;
             tp.listAccountID = new List<int> { ap.AccountId };
             return DbManager.TheObject.GetFinancialTrsactnsMltplAccnts(tp, out sum);
+        }
+
+        /// <summary>Runs the action as on a machine set to the given locale.</summary>
+        public static T InCulture<T>(string name, Func<T> action)
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(name);
+            try { return action(); }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         /// <summary>Reads one value straight from the program's database file.</summary>

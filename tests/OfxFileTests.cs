@@ -30,7 +30,9 @@ namespace Bridezo.BankView.Tests
             var msgs = new List<string>();
             Tuple<int, AccountParams> r = null;
 
-            Assert.Equal(1, Helpers.WithInitBalance(1204.30m, () => r = Helpers.LoadOfxFile(Helpers.OfxFile("bank.ofx", org, acct), msgs)));
+            // a posted date may be a date alone; the program may run where the decimal separator is a comma
+            string file = Helpers.OfxFile("bank.ofx", org, acct, ("<DTPOSTED>20261110120000", "<DTPOSTED>20261110"));
+            Assert.Equal(1, Helpers.WithInitBalance(1204.30m, () => r = Helpers.InCulture("de-DE", () => Helpers.LoadOfxFile(file, msgs))));
             Assert.Equal(3, r.Item1);
             Assert.Equal(ap.AccountId, r.Item2.AccountId);
             Assert.Contains("Account Determined as " + ap.AccntName, msgs);
@@ -76,7 +78,9 @@ namespace Bridezo.BankView.Tests
             var msgs = new List<string>();
             Tuple<int, AccountParams> r = null;
 
-            Assert.Equal(1, Helpers.WithInitBalance(302.55m, () => r = Helpers.LoadOfxFile(Helpers.OfxFile("investment.ofx", org, acct), msgs)));
+            // trade and price dates may be dates alone
+            string file = Helpers.OfxFile("investment.ofx", org, acct, ("<DTTRADE>20261112120000", "<DTTRADE>20261112"), ("<DTPRICEASOF>20261130120000", "<DTPRICEASOF>20261130"));
+            Assert.Equal(1, Helpers.WithInitBalance(302.55m, () => r = Helpers.LoadOfxFile(file, msgs)));
             Assert.Equal(4, r.Item1);
             Assert.Equal("Entered 4 transactions from " + ap.AccntName, msgs.Last());
             DataTable dt = Helpers.Transactions(ap, out decimal sum);
@@ -91,6 +95,14 @@ namespace Bridezo.BankView.Tests
             var tickers = DbManager.TheObject.GetTickers(new TransactnSetParams { listAccountID = new List<int> { ap.AccountId } });
             Assert.Equal(new[] { "ABC", "Cash", "XYZFX" }, tickers.Rows.Cast<DataRow>().Select(x => (string)x[0]));
             Assert.Equal("CASH", Helpers.DbValue($"select SubAccntFund from InvstTrnactns where AccountID={ap.AccountId} and TrnsID='I4'"));
+
+            // a statement may lack its transaction list, its position list, its security list or its balance
+            string text = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "investment.ofx"));
+            Func<string, (string, string)> without = tag => (text.Substring(text.IndexOf("<" + tag + ">"), text.IndexOf("</" + tag + ">") - text.IndexOf("<" + tag + ">") + tag.Length + 3), "");
+            Assert.Equal(0, Helpers.LoadOfxFile(Helpers.OfxFile("investment.ofx", org, acct, without("INVTRANLIST")), msgs).Item1);
+            Assert.Equal("Entered 0 transactions from " + ap.AccntName, msgs.Last());
+            Assert.Equal(0, Helpers.LoadOfxFile(Helpers.OfxFile("investment.ofx", org, acct, without("INVPOSLIST"), without("SECLISTMSGSRSV1"), without("INVBAL")), msgs).Item1);
+            Assert.Equal("Entered 0 transactions from " + ap.AccntName, msgs.Last());
         }
 
         [Fact]
@@ -135,6 +147,8 @@ namespace Bridezo.BankView.Tests
             Assert.Equal("CONVORG", ofx.Descendants("ORG").Single().Value);
             Assert.Equal(new[] { "B1", "B2", "B3" }, ofx.Descendants("STMTTRN").Select(t => t.Element("FITID").Value));
             Assert.Equal("1204.30", ofx.Descendants("BALAMT").Single().Value);
+            // the input is closed again
+            Assert.DoesNotContain(input, Directory.GetFiles("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget));
         }
     }
 }

@@ -57,6 +57,10 @@ namespace Bridezo.BankView.Tests
             Assert.Contains(ap.AccntName + " Account Updated", msg);
             Assert.Equal(("NEW-ID", false), (account().OfxAccntId, account().IsActive));
             Assert.Equal((standin.Org + "X", "1002"), (bank().org, bank().fid));
+
+            // a bank id that is not stored is neither read nor updated
+            Assert.Null(DbManager.TheObject.GetBankDataRow(-5));
+            Assert.Equal(-1, DbManager.TheObject.UpdateBankTable(new BankParams(bank()) { BankId = -5 }));
         }
 
         [Fact]
@@ -77,6 +81,7 @@ namespace Bridezo.BankView.Tests
             string reply = Assert.Single(files(ap.AccntName + "_ACCOUNTINFO_*_Response.xml"));
             Assert.Equal("CC-" + standin.Acct, XElement.Load(reply).Descendants("CCACCTFROM").Single().Element("ACCTID").Value);
             Assert.Contains("<ACCTINFORQ>", File.ReadAllText(Assert.Single(files(ap.AccntName + "_ACCOUNTINFO_*_Request.xml"))));
+            Assert.False(OfxTrans.TheObject.WriteAccountInfo(-5));
 
             BankParams offline = Helpers.AddBank(standin.Org + "Z", "1001", null);
             Assert.False(BV_Manager.TheObject.GetBankProfile(offline.BankId, out folder));

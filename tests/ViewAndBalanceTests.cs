@@ -51,6 +51,7 @@ namespace Bridezo.BankView.Tests
             Assert.Equal(1510m, sum);
             // the view model leaves an open bound at the decimal limit
             Assert.Equal(new[] { "C1", "B1" }, Ids(Bank(both, out sum, tp => { tp.MinAmount = -50m; tp.MaxAmount = 0m; })));
+            Assert.Equal(new[] { "B1" }, Ids(Helpers.InCulture("de-DE", () => Bank(both, out sum, tp => { tp.MinAmount = -50.5m; tp.MaxAmount = -40.5m; }))));
             Assert.Equal(new[] { "B2" }, Ids(Bank(both, out sum, tp => { tp.MinAmount = 100m; tp.MaxAmount = decimal.MaxValue; })));
             Assert.Equal(new[] { "C2", "C1" }, Ids(Bank(both, out sum, tp => tp.MatchTokens = "book")));
             Assert.Equal(new[] { "B3" }, Ids(Bank(both, out sum, tp => tp.MatchTokens = " RENT ")));
@@ -83,6 +84,9 @@ namespace Bridezo.BankView.Tests
             Assert.DoesNotContain(bank.AccntName, accounts(AccountType.Investment));
             Assert.Contains(inv.AccntName, accounts(AccountType.ALL));
             Assert.Contains(bank.AccntName, accounts(AccountType.ALL));
+            // columns that select nothing leave every account
+            Assert.Equal(DbManager.TheObject.GetAccountsDataTable(null, null, AccountType.ALL).Rows.Count,
+                DbManager.TheObject.GetAccountsDataTable(inv, new[] { AccountCols.ACCNT_NAME }, AccountType.ALL).Rows.Count);
 
             Func<AccountType, IEnumerable<string>> types = at =>
                 DbManager.TheObject.GetTrnsactnColValues(TransactionCols.TRNSTYPE, at).Rows.Cast<DataRow>().Select(r => (string)r[0]);
@@ -106,6 +110,10 @@ namespace Bridezo.BankView.Tests
             Assert.Equal(3, rows);
             DataTable dt = Helpers.Transactions(ap, out decimal sum);
             Assert.Equal(new[] { 1000m, 1250.50m, -249.50m }, dt.Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Balance"])));
+
+            // with no new transaction, updating the balance keeps the last one
+            Assert.Equal(0, DbManager.TheObject.UpdateBalance(ap, null, out decimal end, out rows));
+            Assert.Equal((1000m, 0), (end, rows));
         }
 
         [Fact]
@@ -158,7 +166,7 @@ namespace Bridezo.BankView.Tests
                 XElement trnsid = root.Element("TransactionSuppress").Elements("Account")
                     .Single(a => (string)a.Attribute("id") == ap.AccountId.ToString()).Element("TrnsID");
                 trnsid.Value = "B2";
-                trnsid.SetAttributeValue("no_balance", "true");
+                trnsid.SetAttributeValue("no_balance", "y");
                 trnsid.SetAttributeValue("no_display", "True");
                 Config.TransactionSuppress = new TransactionSuppressSec(root);
 

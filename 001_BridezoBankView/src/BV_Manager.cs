@@ -77,20 +77,23 @@ namespace Bridezo.BankView
 
             BankParams bp = null;
             bool success = false;
+            bool origsetting = _ofxtrans.WriteOFXRequestResponse;
             try
             {
-                bool origsetting = _ofxtrans.WriteOFXRequestResponse;
                 _ofxtrans.WriteOFXRequestResponse = true;
                 bp = GetBankParams(bankid);
                 _ofxtrans.GetBankProfile(bp);
-                _ofxtrans.WriteOFXRequestResponse = origsetting;
                 filename = BV_Utilities.PROGRAM_DATA_FOLDER;
                 success = true;
             }
             catch (Exception e)
             {
-                _logger.Error($"Tried to Get Profile: {bp.fi_name};  BankId: {bp.BankId}");
+                _logger.Error($"Tried to Get Profile: {bp?.fi_name};  BankId: {bankid}");
                 _logger.Error(e.Message + Environment.NewLine + e.StackTrace);
+            }
+            finally
+            {
+                _ofxtrans.WriteOFXRequestResponse = origsetting;
             }
             return success;
         }
@@ -684,7 +687,7 @@ namespace Bridezo.BankView
             if (dbbaltransRow.Length == 0)
             {
                 int[] preexist_trans = new int[1];
-                BVM_InitBalanceEvent(ap, preexist_trans);
+                BVM_InitBalanceEvent?.Invoke(ap, preexist_trans);
                 preexisting_trans_count = preexist_trans[0];
             }
             else
@@ -813,7 +816,7 @@ namespace Bridezo.BankView
         {
             AccountParams ap = new AccountParams();
             ap.AccountId = Convert.ToInt32(row[8]);
-            ap.AccntNmbr = BV_Utilities.ProcessString(row[6]);
+            ap.AccntNmbr = BV_Utilities.ProcessString(row[0]);
             ap.AccntTypeName = BV_Utilities.ProcessString(row[3]);
             ap.BankId = Convert.ToInt32(row[7]);
             ap.Pswrd = BV_Utilities.ProcessString(row[2]);

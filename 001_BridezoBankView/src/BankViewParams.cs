@@ -72,7 +72,7 @@ namespace Bridezo.BankView
             set
             {
                 _accnttypename = value;
-                if (Enum.IsDefined(typeof(AccountType), _accnttypename))
+                if (_accnttypename != null && Enum.IsDefined(typeof(AccountType), _accnttypename))
                 {
                     AccntType = (AccountType)Enum.Parse(typeof(AccountType), _accnttypename);
                 }
@@ -127,6 +127,7 @@ namespace Bridezo.BankView
         public AccountParams(AccountParams ap)
             : this(ap.AccntName, ap.BankId, ap.AccountId, ap.AccntNmbr, ap.UserId, ap.Pswrd, ap.OfxAccntId, ap.AccntTypeName)
         {
+            IsActive = ap.IsActive;
         }
 
     }
@@ -270,11 +271,11 @@ namespace Bridezo.BankView
 
         private string NormalizeDateTimeStrings(string sdt)
         {
-            if(sdt.Length >= "yyyyMMddHHmmss".Length)
+            if(sdt?.Length >= "yyyyMMddHHmmss".Length)
             {
                 sdt = sdt.Substring(0, "yyyyMMddHHmmss".Length);
             }
-            else if (sdt.Length >= "yyyyMMdd".Length)
+            else if (sdt?.Length >= "yyyyMMdd".Length)
             {
                 string hms = sdt.Substring(0, "yyyyMMdd".Length);
                 string goodat = DateTime.Now.ToString("HHmmss");

@@ -266,7 +266,8 @@ namespace Bridezo.BankView
             Dictionary<string, XElement> acct_trnssupr = _map[accountId];
             foreach (string key in acct_trnssupr.Keys)
             {
-                if (acct_trnssupr[key].Attribute(tsa.ToString()).Value.ToUpper() == (bool.TrueString.ToUpper()))
+                string flag = acct_trnssupr[key].Attribute(tsa.ToString()).Value.ToUpper();
+                if (flag == "Y" || flag == (bool.TrueString.ToUpper()))
                 {
                     if (ret == null)
                     {

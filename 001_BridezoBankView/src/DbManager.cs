@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Linq;
@@ -178,7 +179,8 @@ namespace Bridezo.BankView
 
             if (ap != null || ac != null || acc_type_cond != null)
             {
-                sb.Append(" where ");
+                // 1=1 keeps the where valid when none of the conditions below apply
+                sb.Append(" where 1=1" + logicalOper);
                 hasCondition = true;
 
             }
@@ -361,7 +363,7 @@ namespace Bridezo.BankView
 
             var row = this.getDbArray(qry);
 
-            if (row[0][0] != System.DBNull.Value) return row[0];
+            if (row.Length > 0 && row[0][0] != System.DBNull.Value) return row[0];
 
             return null;
         }
@@ -452,7 +454,7 @@ namespace Bridezo.BankView
             string qry = "Select * from Banks where BankID = " + FormStringforTblInsert(bp.BankId.ToString());
             var row = this.getDbArray(qry);
 
-            bool already_there = !(row[0][0] == System.DBNull.Value);
+            bool already_there = row.Length > 0 && !(row[0][0] == System.DBNull.Value);
 
             int retcode = -1;
 
@@ -563,14 +565,14 @@ namespace Bridezo.BankView
                 if (usebanktrans)
                 {
                     upd_qry = "Update banktrnactns " +
-                                String.Format("set balance={0} ", wrkbal) +
+                                String.Format(CultureInfo.InvariantCulture, "set balance={0} ", wrkbal) +
                                 String.Format("where trnsid='{0}' and AccountID={1}",
                                                 EscapeApost(trnsid), ap.AccountId);
                 }
                 else
                 {
                     upd_qry = "Update InvstTrnactns " +
-                                String.Format("set cashbalance={0} ", wrkbal) +
+                                String.Format(CultureInfo.InvariantCulture, "set cashbalance={0} ", wrkbal) +
                                 String.Format("where trnsid='{0}' and AccountID={1}",
                                                 EscapeApost(trnsid), ap.AccountId);
                 }
@@ -692,14 +694,14 @@ namespace Bridezo.BankView
                 if (useBankTrans)
                 {
                     upd_qry = "Update banktrnactns " +
-                                String.Format("set balance={0} ", wrkbal) +
+                                String.Format(CultureInfo.InvariantCulture, "set balance={0} ", wrkbal) +
                                 String.Format("where trnsid='{0}' and AccountID={1}",
                                                 EscapeApost(lastReadTransId), ap.AccountId);
                 }
                 else
                 {
                     upd_qry = "Update InvstTrnactns " +
-                                String.Format("set cashbalance={0} ", wrkbal) +
+                                String.Format(CultureInfo.InvariantCulture, "set cashbalance={0} ", wrkbal) +
                                 String.Format("where trnsid='{0}' and AccountID={1}",
                                                 EscapeApost(lastReadTransId), ap.AccountId);
                 }
@@ -737,6 +739,12 @@ namespace Bridezo.BankView
             
             debugmsg = string.Format("endBalance = {0}, updatedBal_rows={1}",endBalance,updatedBal_rows);
             _logger.Debug(debugmsg);
+
+            // no new transaction to carry the balance to: the last stored balance stands
+            if (lastReadTransId == null)
+            {
+                return retCde;
+            }
 
             string checkBalQry = null;
 
@@ -1047,7 +1055,7 @@ namespace Bridezo.BankView
                 string AmountField = trnsprms.AccountType != AccountType.Investment ?
                                                         "b.Amount" : "v.Total";
                 qry.Append(" and " + AmountField + " between " +
-                            trnsprms.MinAmount.ToString() + " and " + trnsprms.MaxAmount.ToString());
+                            trnsprms.MinAmount?.ToString(CultureInfo.InvariantCulture) + " and " + trnsprms.MaxAmount?.ToString(CultureInfo.InvariantCulture));
             }
 
 
@@ -1364,7 +1372,7 @@ namespace Bridezo.BankView
 
             sb.Append("(");
 
-            sb.Append(bnktrns.amount.ToString() + COMMA);
+            sb.Append(bnktrns.amount.ToString(CultureInfo.InvariantCulture) + COMMA);
 
             sb.Append(FormStringforTblInsert(bnktrns.name) + COMMA);
 
@@ -1410,15 +1418,15 @@ namespace Bridezo.BankView
 
             sb.Append(FormStringforTblInsert(invstrns.si.secid_type) + COMMA);
 
-            sb.Append(invstrns.units.ToString() + COMMA);
+            sb.Append(invstrns.units.ToString(CultureInfo.InvariantCulture) + COMMA);
 
-            sb.Append(invstrns.unit_price.ToString() + COMMA);
+            sb.Append(invstrns.unit_price.ToString(CultureInfo.InvariantCulture) + COMMA);
 
-            sb.Append(invstrns.commission.ToString() + COMMA);
+            sb.Append(invstrns.commission.ToString(CultureInfo.InvariantCulture) + COMMA);
 
-            sb.Append(invstrns.fees.ToString() + COMMA);
+            sb.Append(invstrns.fees.ToString(CultureInfo.InvariantCulture) + COMMA);
 
-            sb.Append(invstrns.total.ToString() + COMMA);
+            sb.Append(invstrns.total.ToString(CultureInfo.InvariantCulture) + COMMA);
 
             sb.Append(FormStringforTblInsert(invstrns.subaccntfund) + COMMA);
 

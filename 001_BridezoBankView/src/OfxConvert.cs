@@ -282,7 +282,7 @@ namespace Bridezo.BankView
                                                  , bool removeSpaces = false)
         {
             StringBuilder bldr = new StringBuilder();
-            StreamReader infile = new StreamReader(filename, EncodeFlavor);
+            using StreamReader infile = new StreamReader(filename, EncodeFlavor);
             int count = 0;
 
             // Move beyond OFX header Block

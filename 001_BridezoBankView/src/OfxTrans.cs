@@ -8,6 +8,7 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using System.Text;
 using System.Net;
+using System.Globalization;
 using log4net;
 
 namespace Bridezo.BankView
@@ -203,7 +204,7 @@ namespace Bridezo.BankView
             }
             catch  (Exception e)
             {
-              _logger.Error("Tried to Get Account Info: " + acp.AccntName+";  BankId: " + acp.BankId);
+              _logger.Error("Tried to Get Account Info: " + acp?.AccntName+";  BankId: " + acp?.BankId);
               _logger.Error(e.Message+Environment.NewLine+e.StackTrace);
             }
           return result;
@@ -493,9 +494,10 @@ namespace Bridezo.BankView
                 invsTrnsctns = ParseInvstmntTrnactns(root, ap.AccountId, ptr);
                 positions = ParseInvstmntPositions(root, ap.AccountId);
                 securities = ParseSecurityIds(root);
-                InvsTransaction ist = (InvsTransaction)invsTrnsctns.FirstOrDefault(x => ((InvsTransaction)x).isCashTransaction);
+                InvsTransaction ist = (InvsTransaction)invsTrnsctns?.FirstOrDefault(x => ((InvsTransaction)x).isCashTransaction);
                 if (ist != null)
                 {
+                    securities = securities ?? new List<SecurityInfo>();
                     securities.Add(ist.si);
                 }
                 ptr.Positions = positions;
@@ -582,7 +584,7 @@ namespace Bridezo.BankView
          string sTransPeriodEnd_dtm = null;
          string[] metaData = { "DTSTART", "DTEND" };
         string acctid = root.Descendants("INVACCTFROM").First().Element("ACCTID").Value;
-        XElement invtranlist = root.Descendants("INVTRANLIST").First();
+        XElement invtranlist = root.Descendants("INVTRANLIST").FirstOrDefault();
                 DateTime lastTransaction=System.DateTime.MinValue;
                 DateTime firstTransaction = System.DateTime.MaxValue;
 
@@ -632,14 +634,14 @@ namespace Bridezo.BankView
           ptr.sTransPeriodEnd_dtm = sTransPeriodEnd_dtm;
           ptr.sTransPeriodBegin_dtm = sTransPeriodBegin_dtm;
           ptr.InvsTransactions = result;
-          ptr.NumberTransactions = result.Count;
+          ptr.NumberTransactions = result?.Count ?? 0;
           return result;
         }
 
       private List<Transaction> ParseInvstmntPositions(XElement root, int accountid)
         {
             List<Transaction> result = null;
-            XElement positions = root.Descendants("INVPOSLIST").First();
+            XElement positions = root.Descendants("INVPOSLIST").FirstOrDefault();
 
             if (positions != null)
             {
@@ -661,7 +663,7 @@ namespace Bridezo.BankView
         {
             List<SecurityInfo> result = null;
             
-            XElement seclist =  root.Descendants("SECLISTMSGSRSV1").First().Element("SECLIST");
+            XElement seclist =  root.Descendants("SECLISTMSGSRSV1").FirstOrDefault()?.Element("SECLIST");
 
         if (seclist != null)
         {
@@ -746,7 +748,7 @@ namespace Bridezo.BankView
                 XElement invstmtnrs = root.Element("INVSTMTMSGSRSV1")?
                                       .Element("INVSTMTTRNRS").Element("INVSTMTRS");
 
-                balamtelem = invstmtnrs.Element("INVBAL").Element("AVAILCASH");
+                balamtelem = invstmtnrs.Element("INVBAL")?.Element("AVAILCASH");   // INVBAL is optional
             }
             else
             {
@@ -767,7 +769,7 @@ namespace Bridezo.BankView
                     }
                     balamtelem = stmtnrs.Element("LEDGERBAL").Element("BALAMT");
             }
-              decimal.TryParse(balamtelem.Value, out decimal bal);
+              decimal.TryParse(balamtelem?.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal bal);
             return bal; 
         }
 
@@ -840,18 +842,18 @@ namespace Bridezo.BankView
                         trnsactn.memo=val?.Trim();
                         break;
                     case "DTPOSTED":
-                        string elemval = val.Substring(0, @"yyyyMMddHHmmss".Length);   //in some cases val = "yyyyMMddHHmmss.000[-5:EST]"
+                        string elemval = val.PadRight(@"yyyyMMddHHmmss".Length, '0').Substring(0, @"yyyyMMddHHmmss".Length);   //a date alone is taken at midnight; in some cases val = "yyyyMMddHHmmss.000[-5:EST]"
                         trnsactn.trans_date = DateTime.ParseExact(elemval, "yyyyMMddHHmmss", null);
                         break;
                     case "TRNAMT":
                         if (isBankTransaction)
                         {
-                            ((BankTransaction)trnsactn).amount = Convert.ToDecimal(val);    
+                            ((BankTransaction)trnsactn).amount = Convert.ToDecimal(val, CultureInfo.InvariantCulture);    
                         }
 
                         if (isInvestmentTransaction)
                         {
-                            ((InvsTransaction)trnsactn).total = Convert.ToDecimal(val);    
+                            ((InvsTransaction)trnsactn).total = Convert.ToDecimal(val, CultureInfo.InvariantCulture);    
                         }
 
                         break;
@@ -903,20 +905,20 @@ namespace Bridezo.BankView
                       ReadNodeSECID(elem, trnsactn.si);
                         break;
                     case "DTPRICEASOF":
-                      string elemval = val.Substring(0, @"yyyyMMddHHmmss".Length);   //in some cases val = "yyyyMMddHHmmss.000"
+                      string elemval = val.PadRight(@"yyyyMMddHHmmss".Length, '0').Substring(0, @"yyyyMMddHHmmss".Length);   //a date alone is taken at midnight; in some cases val = "yyyyMMddHHmmss.000"
                       trnsactn.trans_date = DateTime.ParseExact(elemval, "yyyyMMddHHmmss", null);
                         break;
                     case "POSTYPE":
                         trnsactn.trans_type = val;
                         break;
                     case "UNITS":
-                        trnsactn.units = Convert.ToDouble(val);
+                        trnsactn.units = Convert.ToDouble(val, CultureInfo.InvariantCulture);
                         break;
                     case "UNITPRICE":
-                        trnsactn.unit_price = Convert.ToDecimal(val);
+                        trnsactn.unit_price = Convert.ToDecimal(val, CultureInfo.InvariantCulture);
                         break;
                     case "MKTVAL":
-                        trnsactn.total =  Convert.ToDecimal(val);
+                        trnsactn.total =  Convert.ToDecimal(val, CultureInfo.InvariantCulture);
                         break;
                 }
             }
@@ -942,19 +944,19 @@ namespace Bridezo.BankView
                         trnsactn.trans_type = val;         //overwrite trans_type which was set to income, sell, buy
                         break;
                     case "UNITS":
-                        trnsactn.units = Convert.ToDouble(val);
+                        trnsactn.units = Convert.ToDouble(val, CultureInfo.InvariantCulture);
                         break;
                     case "UNITPRICE":
-                        trnsactn.unit_price = Convert.ToDecimal(val);
+                        trnsactn.unit_price = Convert.ToDecimal(val, CultureInfo.InvariantCulture);
                         break;
                     case "COMMISSION":
-                        trnsactn.commission = Convert.ToDecimal(val);
+                        trnsactn.commission = Convert.ToDecimal(val, CultureInfo.InvariantCulture);
                         break;
                     case "FEES":
-                        trnsactn.fees = Convert.ToDecimal(val);
+                        trnsactn.fees = Convert.ToDecimal(val, CultureInfo.InvariantCulture);
                         break;
                     case "TOTAL":
-                        trnsactn.total = Convert.ToDecimal(val);
+                        trnsactn.total = Convert.ToDecimal(val, CultureInfo.InvariantCulture);
                         break;
                     case "SUBACCTFUND":
                         trnsactn.subaccntfund = val;
@@ -977,7 +979,7 @@ namespace Bridezo.BankView
                         trnsactn.trans_id = val;
                         break;
                     case "DTTRADE":
-                        string elemval = val.Substring(0, @"yyyyMMddHHmmss".Length);   //in some cases val = "yyyyMMddHHmmss.000"
+                        string elemval = val.PadRight(@"yyyyMMddHHmmss".Length, '0').Substring(0, @"yyyyMMddHHmmss".Length);   //a date alone is taken at midnight; in some cases val = "yyyyMMddHHmmss.000"
                         trnsactn.trans_date = DateTime.ParseExact(elemval, "yyyyMMddHHmmss", null);
                         break;
                     case "MEMO":

@@ -67,7 +67,7 @@ namespace Bridezo.BankView
             }
             catch (Exception ex)
             {
-                trns.Rollback();
+                trns?.Rollback();
                 _logger.Error(ex.Message);
                 _logger.Error(ex.StackTrace);
                 ret = -1;
@@ -117,8 +117,9 @@ namespace Bridezo.BankView
             }
             catch (Exception ex)
             {
-                string e = ex.Message;
-                return null;
+                _logger.Error(ex.Message);
+                _logger.Error(ex.StackTrace);
+                throw;
             }
         }
 

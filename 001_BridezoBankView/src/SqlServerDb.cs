@@ -134,7 +134,7 @@ namespace Bridezo.BankView
             }
             catch (Exception ex)
             {
-                trns.Rollback();
+                trns?.Rollback();
                 _logger.Error(ex.Message);
                 _logger.Error(ex.StackTrace);
                 ret = -1;
