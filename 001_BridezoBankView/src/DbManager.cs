@@ -577,7 +577,7 @@ namespace Bridezo.BankView
                                                 EscapeApost(trnsid), ap.AccountId);
                 }
 
-                DbCommand dbcomm = this.dbconn.CreateCommand();
+                using DbCommand dbcomm = this.dbconn.CreateCommand();
                 dbcomm.CommandText = upd_qry;
 
                 if (dbcomm.ExecuteNonQuery() < 1)
@@ -706,7 +706,7 @@ namespace Bridezo.BankView
                                                 EscapeApost(lastReadTransId), ap.AccountId);
                 }
 
-                DbCommand dbcomm = this.dbconn.CreateCommand();
+                using DbCommand dbcomm = this.dbconn.CreateCommand();
                 dbcomm.CommandText = upd_qry;
 
                 int rowsaffected = dbcomm.ExecuteNonQuery();
@@ -859,7 +859,7 @@ namespace Bridezo.BankView
 
         public int UpdateStartingShares(int accountId, string secId, string secIdType, decimal startingShares)
         {
-            DbCommand dbcomm = this.dbconn.CreateCommand();
+            using DbCommand dbcomm = this.dbconn.CreateCommand();
             dbcomm.CommandText = "update StartingShareBalance set StartingShares = @shares " +
                                  "where AccountID = @accountid and SecID = @secid and SecIdType = @secidtype";
             foreach (var (name, value) in new (string, object)[] { ("@shares", startingShares), ("@accountid", accountId),

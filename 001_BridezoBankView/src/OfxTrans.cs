@@ -64,7 +64,7 @@ namespace Bridezo.BankView
                     break;
 
                 case OfxHomeDwnldType.LOOKUP_NMBR:
-                    termparm = "lookup=" + searchterm;
+                    termparm = "lookup=" + Uri.EscapeDataString(searchterm ?? string.Empty);
                     break;
 
                 case OfxHomeDwnldType.DUMP:
@@ -72,7 +72,7 @@ namespace Bridezo.BankView
                     break;
 
                 case OfxHomeDwnldType.SEARCH_TERM:
-                    termparm = "search=" + searchterm;
+                    termparm = "search=" + Uri.EscapeDataString(searchterm ?? string.Empty);
                     break;
             }
 
@@ -192,20 +192,23 @@ namespace Bridezo.BankView
             AccountParams acp = null;
             BankParams bkp = null;
             bool result = false;
+            bool bkp1save =  WriteOFXRequestResponse;
             try
             {
                 acp = BV_Manager.TheObject.GetAccountParams(accountid);
                 bkp = BV_Manager.TheObject.GetBankParams(acp.BankId);
-                bool bkp1save =  WriteOFXRequestResponse;
                 WriteOFXRequestResponse = true;
                 GetRequestedData(acp, bkp, OFXRqst.ACCOUNTINFO);
-                WriteOFXRequestResponse = bkp1save;
                  result = true;
             }
             catch  (Exception e)
             {
               _logger.Error("Tried to Get Account Info: " + acp?.AccntName+";  BankId: " + acp?.BankId);
               _logger.Error(e.Message+Environment.NewLine+e.StackTrace);
+            }
+            finally
+            {
+                WriteOFXRequestResponse = bkp1save;
             }
           return result;
         }
