@@ -293,7 +293,7 @@ namespace Bridezo.BankViewUI
         /// <summary>
         /// Handler for AddAccountCMD. Validation failures throw UserInputException before the
         /// progress window opens. That exception is caught and shown, and EndAccountEntryEvent
-        /// still fires. Exceptions of other types are not caught here.
+        /// still fires. Exceptions of other types are logged and shown the same way.
         /// </summary>
         private void AddAccount(object x)
         {
@@ -346,10 +346,12 @@ namespace Bridezo.BankViewUI
                 if (bankInSystem)
                 {
                     BankParams bp = _bvm.GetBankParams(_bankId);
-                    // This also runs for existing banks, so the stored routing number becomes
-                    // whatever RoutingNumber holds. That includes null when the field was left
-                    // empty for a non-Banking account.
-                    bp.routing_nmbr = RoutingNumber; //User supplied bank case
+                    // This also runs for existing banks: a routing number typed in the form
+                    // replaces the stored one, and an empty field keeps it.
+                    if (!string.IsNullOrEmpty(RoutingNumber))
+                    {
+                        bp.routing_nmbr = RoutingNumber; //User supplied bank case
+                    }
                     _dbm.UpdateBankTable(bp);
 
                     AccountParams ap = new AccountParams();
@@ -383,6 +385,11 @@ namespace Bridezo.BankViewUI
             catch (UserInputException e)
             {
                 _logger.Error(e.Message);
+                FireDisplayMessage(e.Message, "Add Account Message Error");
+            }
+            catch (Exception e)
+            {
+                _logger.Error(e.Message + Environment.NewLine + e.StackTrace);
                 FireDisplayMessage(e.Message, "Add Account Message Error");
             }
 

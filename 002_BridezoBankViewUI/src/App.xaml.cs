@@ -88,6 +88,8 @@ namespace Bridezo.BankViewUI
 			}
 			catch (Exception ex)
 			{
+				// The failure may come before the logger was taken.
+				_logger = _logger ?? LogManager.GetLogger(typeof(App));
 				_logger.Fatal("Cannot Load Application");
 				_logger.Fatal(ex.Message);
 				_logger.Fatal(ex.StackTrace);

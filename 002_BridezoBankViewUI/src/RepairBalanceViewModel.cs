@@ -103,6 +103,8 @@ namespace Bridezo.BankViewUI
 		{
 			_isBalInit = true;
 			_ap = ap;
+			// A window closed without a balance leaves no rows updated.
+			_updatedRows = 0;
 			BalanceAccountName = ap.AccntName;
 			// Raised without a null check, so a subscriber (the window's constructor adds one)
 			// must exist before this call.

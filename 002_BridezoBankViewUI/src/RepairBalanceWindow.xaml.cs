@@ -31,7 +31,10 @@ namespace Bridezo.BankViewUI
 			this.DataContext = RepairBalanceViewModel.GetObject;
 			RepairBalanceViewModel rbvm = RepairBalanceViewModel.GetObject;
 			rbvm.FinishedBalanceRepairEvent += BalanceRepairResultDisplay;
-			rbvm.OpenBalanceRepairWindowEvent += DisplayWindow;
+			// Opened modally (a window left open from a repair is hidden first, as ShowDialog needs),
+			// so InitBalance reads the updated row count after the balance is entered; the window's
+			// hiding ends ShowDialog.
+			rbvm.OpenBalanceRepairWindowEvent += () => { _rbw?.Hide(); _rbw?.ShowDialog(); };
 		}
 
 		public static RepairBalanceWindow Get_Object

@@ -787,9 +787,13 @@ namespace Bridezo.BankViewUI
             {
                 if (s == "ShowPasswrd")
                 {
-                    // Clearing the Tag makes the Password cell fall back to the PasswordBox. The
-                    // "ShowPasswrd" key itself stays in the dictionary.
-                    celldict[s].Tag = null;
+                    // Clearing the Tag makes the Password cell fall back to the PasswordBox, unless
+                    // Modify has since tagged the same cell "ModPasswrd", which keeps it editable.
+                    // The "ShowPasswrd" key itself stays in the dictionary.
+                    if ((string)celldict[s].Tag == s)
+                    {
+                        celldict[s].Tag = null;
+                    }
                     return;
                 }
             }

@@ -636,10 +636,19 @@ namespace Bridezo.BankViewUI
         {
             // The import runs on a thread pool thread so the UI stays responsive. The code after
             // the await runs back on the captured context, where UpdateViews can touch bound
-            // views. Views refresh only when the returned count is above zero.
-            if (await Task.Run<int>(() => { return _bvm.ImportTransactions(_selectedAccountIDs, _progress); }) > 0)
+            // views. Views refresh only when the returned count is above zero. A failure is
+            // reported as ReadOFXFilePreProcess does, and the completed event still fires.
+            try
             {
-                UpdateViews();
+                if (await Task.Run<int>(() => { return _bvm.ImportTransactions(_selectedAccountIDs, _progress); }) > 0)
+                {
+                    UpdateViews();
+                }
+            }
+            catch (Exception Ex)
+            {
+                ((IProgress<Tuple<double, string>>)_progress).Report(new Tuple<double, string>(100.0, "Error downloading transactions"));
+                _logger.Error(Ex.Message);
             }
             TransactionReadCompletedEvent.Invoke();
             // Clearing the table makes the next DownloadPreProcess start from no rows.
@@ -663,6 +672,7 @@ namespace Bridezo.BankViewUI
                 transactionsXMLFile = OfxConvert.ConvertOfxSgmlToXml_File(filename);
 
                 Tuple<int, AccountParams> impRet = await Task.Run(()=> { return _bvm.ProcessOfxFile(transactionsXMLFile, _progress); });
+                accountfound = impRet.Item2 != null;
 
                 if (impRet.Item1 > 0)
                 {
