@@ -782,22 +782,22 @@ namespace Bridezo.BankView
         private void FillBankHashFromDbRow(object[] row)
         {
             BankParams bp = new BankParams();
-            bp.address = BV_Utilities.ProcessString(row[2]); ;
-            bp.broker_id = BV_Utilities.ProcessString(row[12]);
-            bp.city = BV_Utilities.ProcessString(row[4]);
-            bp.fid = BV_Utilities.ProcessString(row[9]);
-            bp.fi_name = BV_Utilities.ProcessString(row[0]);
-            bp.ofxfail = BV_Utilities.ProcessString(row[8]);
-            bp.ofxurl = BV_Utilities.ProcessString(row[7]);
-            bp.org = BV_Utilities.ProcessString(row[10]);
-            bp.BankId = Convert.ToInt32(row[16]);
-            bp.phone = BV_Utilities.ProcessString(row[6]);
-            bp.profile_date = BV_Utilities.ProcessString(row[15]);
-            bp.routing_nmbr = BV_Utilities.ProcessString(row[11]);
-            bp.replyfrmt = BV_Utilities.ProcessString(row[14]);
-            bp.rqstfrmt = BV_Utilities.ProcessString(row[13]);
-            bp.state = BV_Utilities.ProcessString(row[3]);
-            bp.zipcode = BV_Utilities.ProcessString(row[5]);
+            bp.address = BV_Utilities.ProcessString(row[(int)BankCols.ADDRESS]);
+            bp.broker_id = BV_Utilities.ProcessString(row[(int)BankCols.BROKERID]);
+            bp.city = BV_Utilities.ProcessString(row[(int)BankCols.CITY]);
+            bp.fid = BV_Utilities.ProcessString(row[(int)BankCols.FID]);
+            bp.fi_name = BV_Utilities.ProcessString(row[(int)BankCols.NAME]);
+            bp.ofxfail = BV_Utilities.ProcessString(row[(int)BankCols.OFXFAIL]);
+            bp.ofxurl = BV_Utilities.ProcessString(row[(int)BankCols.OFXURL]);
+            bp.org = BV_Utilities.ProcessString(row[(int)BankCols.ORG]);
+            bp.BankId = Convert.ToInt32(row[(int)BankCols.BANK_ID]);
+            bp.phone = BV_Utilities.ProcessString(row[(int)BankCols.PHONE]);
+            bp.profile_date = BV_Utilities.ProcessString(row[(int)BankCols.PROFILEDATE]);
+            bp.routing_nmbr = BV_Utilities.ProcessString(row[(int)BankCols.ROUTING]);
+            bp.replyfrmt = BV_Utilities.ProcessString(row[(int)BankCols.RPLYFRMT]);
+            bp.rqstfrmt = BV_Utilities.ProcessString(row[(int)BankCols.RQSTFRMT]);
+            bp.state = BV_Utilities.ProcessString(row[(int)BankCols.STATE]);
+            bp.zipcode = BV_Utilities.ProcessString(row[(int)BankCols.ZIPCODE]);
 
             _hashBanks[bp.BankId] = bp;
         }
@@ -815,15 +815,15 @@ namespace Bridezo.BankView
         private void AddDataRowToAccntHash(object[] row)
         {
             AccountParams ap = new AccountParams();
-            ap.AccountId = Convert.ToInt32(row[8]);
-            ap.AccntNmbr = BV_Utilities.ProcessString(row[0]);
-            ap.AccntTypeName = BV_Utilities.ProcessString(row[3]);
-            ap.BankId = Convert.ToInt32(row[7]);
-            ap.Pswrd = BV_Utilities.ProcessString(row[2]);
-            ap.UserId = BV_Utilities.ProcessString(row[1]);
-            ap.AccntName = BV_Utilities.ProcessString(row[5]);
-            ap.OfxAccntId = BV_Utilities.ProcessString(row[6]);
-            ap.IsActive = (Convert.ToInt32(row[4]) == 1);
+            ap.AccountId = Convert.ToInt32(row[(int)AccountCols.ACCOUNT_ID]);
+            ap.AccntNmbr = BV_Utilities.ProcessString(row[(int)AccountCols.ACCNT_NMBR]);
+            ap.AccntTypeName = BV_Utilities.ProcessString(row[(int)AccountCols.ACCNT_TYPE]);
+            ap.BankId = Convert.ToInt32(row[(int)AccountCols.BANK_ID]);
+            ap.Pswrd = BV_Utilities.ProcessString(row[(int)AccountCols.PSSWRD]);
+            ap.UserId = BV_Utilities.ProcessString(row[(int)AccountCols.USERID]);
+            ap.AccntName = BV_Utilities.ProcessString(row[(int)AccountCols.ACCNT_NAME]);
+            ap.OfxAccntId = BV_Utilities.ProcessString(row[(int)AccountCols.OFX_ACCNTID]);
+            ap.IsActive = (Convert.ToInt32(row[(int)AccountCols.IS_ACTIVE]) == 1);
             _hashAccnts[ap.AccountId] = ap;
         }
     }

@@ -464,24 +464,24 @@ namespace Bridezo.BankView
                 sb.Append("update Banks ");
                 sb.Append("set ");
 
-                sb.Append("Name=" + FormStringforTblInsert(bp.fi_name ?? (row[0][0] as string)) + COMMA);
+                sb.Append("Name=" + FormStringforTblInsert(bp.fi_name ?? (row[0][(int)BankCols.NAME] as string)) + COMMA);
 
-                sb.Append("Address=" + FormStringforTblInsert(bp.address ?? (row[0][2] as string)) + COMMA);
-                sb.Append("State = " + FormStringforTblInsert(bp.state ?? (row[0][3] as string)) + COMMA);
-                sb.Append("City = " + FormStringforTblInsert(bp.city ?? (row[0][4] as string)) + COMMA);
-                sb.Append("ZipCode = " + FormStringforTblInsert(bp.zipcode ?? (row[0][5] as string)) + COMMA);
-                sb.Append("Phone = " + FormStringforTblInsert(bp.phone ?? (row[0][6] as string)) + COMMA);
+                sb.Append("Address=" + FormStringforTblInsert(bp.address ?? (row[0][(int)BankCols.ADDRESS] as string)) + COMMA);
+                sb.Append("State = " + FormStringforTblInsert(bp.state ?? (row[0][(int)BankCols.STATE] as string)) + COMMA);
+                sb.Append("City = " + FormStringforTblInsert(bp.city ?? (row[0][(int)BankCols.CITY] as string)) + COMMA);
+                sb.Append("ZipCode = " + FormStringforTblInsert(bp.zipcode ?? (row[0][(int)BankCols.ZIPCODE] as string)) + COMMA);
+                sb.Append("Phone = " + FormStringforTblInsert(bp.phone ?? (row[0][(int)BankCols.PHONE] as string)) + COMMA);
 
-                sb.Append("Org = " + FormStringforTblInsert(bp.org ?? (row[0][10] as string)) + COMMA);
-                sb.Append("FID = " + FormStringforTblInsert(bp.fid ?? (row[0][9] as string)) + COMMA);
+                sb.Append("Org = " + FormStringforTblInsert(bp.org ?? (row[0][(int)BankCols.ORG] as string)) + COMMA);
+                sb.Append("FID = " + FormStringforTblInsert(bp.fid ?? (row[0][(int)BankCols.FID] as string)) + COMMA);
 
                 //ofx section
-                sb.Append("OfxURL = " + FormStringforTblInsert(bp.ofxurl ?? (row[0][7] as string)) + COMMA);
+                sb.Append("OfxURL = " + FormStringforTblInsert(bp.ofxurl ?? (row[0][(int)BankCols.OFXURL] as string)) + COMMA);
                 sb.Append("OfxFail = " + FormStringforTblInsert(bp.ofxfail) + COMMA);
-                sb.Append("Routing = " + FormStringforTblInsert(bp.routing_nmbr ?? (row[0][11] as string)) + COMMA);
-                sb.Append("BrokerID = " + FormStringforTblInsert(bp.broker_id ?? (row[0][12] as string)) + COMMA);
-                sb.Append("RqstFrmt = " + FormStringforTblInsert(bp.rqstfrmt ?? (row[0][13] as string)) + COMMA);
-                sb.Append("RplyFrmt = " + FormStringforTblInsert(bp.replyfrmt ?? (row[0][14] as string)));
+                sb.Append("Routing = " + FormStringforTblInsert(bp.routing_nmbr ?? (row[0][(int)BankCols.ROUTING] as string)) + COMMA);
+                sb.Append("BrokerID = " + FormStringforTblInsert(bp.broker_id ?? (row[0][(int)BankCols.BROKERID] as string)) + COMMA);
+                sb.Append("RqstFrmt = " + FormStringforTblInsert(bp.rqstfrmt ?? (row[0][(int)BankCols.RQSTFRMT] as string)) + COMMA);
+                sb.Append("RplyFrmt = " + FormStringforTblInsert(bp.replyfrmt ?? (row[0][(int)BankCols.RPLYFRMT] as string)));
 
                 sb.Append(" where BankID = " + FormStringforTblInsert(bp.BankId.ToString()));
 

@@ -44,8 +44,8 @@ namespace Bridezo.BankViewUI
         private String _org;
         private String _fid;
         /// <summary>
-        /// -1 when the placeholder is chosen. Otherwise it comes from column 16 of the chosen row,
-        /// or from the BankId that AddBank returns.
+        /// -1 when the placeholder is chosen. Otherwise it comes from the BankID column of the
+        /// chosen row, or from the BankId that AddBank returns.
         /// </summary>
         public int _bankId;             //made this public for testing
 
@@ -133,19 +133,19 @@ namespace Bridezo.BankViewUI
             set
             {
                 _bankrowview = value;
-                // Column 0 holds the bank name. The placeholder row has only this column set,
+                // The Name column holds the bank name. The placeholder row has only this column set,
                 // which is why it takes the else branch; so does a cleared selection (null).
-                string nameval = _bankrowview == null ? USERSUPPLIEDBANK : (string)_bankrowview[0];
+                string nameval = _bankrowview == null ? USERSUPPLIEDBANK : (string)_bankrowview[(int)BankCols.NAME];
                 if (nameval != USERSUPPLIEDBANK)
                 {
                     this.BankName = nameval;
-                    object tmp = _bankrowview[7];
-                    // Only the URL column is checked for DBNull. Columns 10 and 9 are cast
+                    object tmp = _bankrowview[(int)BankCols.OFXURL];
+                    // Only the URL column is checked for DBNull. The Org and FID columns are cast
                     // directly, so a real bank row must hold strings there.
                     this.OfxUrl = tmp.GetType() == typeof(System.DBNull) ? null : (string)tmp;
-                    this.Org = (string)_bankrowview[10];
-                    this.Fid = (string)_bankrowview[9];
-                    _bankId = Convert.ToInt32(_bankrowview[16]);
+                    this.Org = (string)_bankrowview[(int)BankCols.ORG];
+                    this.Fid = (string)_bankrowview[(int)BankCols.FID];
+                    _bankId = Convert.ToInt32(_bankrowview[(int)BankCols.BANK_ID]);
                 }
                 else
                 {
@@ -268,15 +268,14 @@ namespace Bridezo.BankViewUI
                     AccountParams accntparams = new AccountParams();
                     BankParams bankparams = new BankParams();
 
-                    // Columns are read by position: 8 is the account id, 7 the bank id, 1 and 2
-                    // the logon and password, 4 the active flag, 6 the OFX account id, and 9 to 12
-                    // the bank's OFX fields.
-                    accntparams.AccountId = (int)Convert.ToInt64(drv[8]);
-                    bankparams.BankId = (int)Convert.ToInt64(drv[7]);
-                    accntparams.Pswrd = drv[2] as string;
-                    accntparams.UserId = drv[1] as string;
-                    accntparams.IsActive = Convert.ToBoolean(drv[4]);
-                    accntparams.OfxAccntId = drv[6] as string;
+                    // Columns are read by position: the Accounts columns first, then 9 to 12 the
+                    // bank's OFX fields.
+                    accntparams.AccountId = (int)Convert.ToInt64(drv[(int)AccountCols.ACCOUNT_ID]);
+                    bankparams.BankId = (int)Convert.ToInt64(drv[(int)AccountCols.BANK_ID]);
+                    accntparams.Pswrd = drv[(int)AccountCols.PSSWRD] as string;
+                    accntparams.UserId = drv[(int)AccountCols.USERID] as string;
+                    accntparams.IsActive = Convert.ToBoolean(drv[(int)AccountCols.IS_ACTIVE]);
+                    accntparams.OfxAccntId = drv[(int)AccountCols.OFX_ACCNTID] as string;
                     bankparams.ofxfail = drv[9] as string;
                     bankparams.ofxurl = drv[10] as string;
                     bankparams.org = drv[11] as string;
@@ -307,7 +306,7 @@ namespace Bridezo.BankViewUI
                 }
 
                 // True for any real bank row. False only for the placeholder row.
-                bool bankInSystem = (BankRowView[0] as string) != USERSUPPLIEDBANK;
+                bool bankInSystem = (BankRowView[(int)BankCols.NAME] as string) != USERSUPPLIEDBANK;
                 VerifyBankAndAccountUserEntries(bankInSystem);
 
                 BeginAccountEntryEvent(progress);
@@ -462,8 +461,8 @@ namespace Bridezo.BankViewUI
             {
                 DataTable dtBanks = (DataTable)_dbm.GetAllBankProfiles(false);
                 DataRow dr = dtBanks.NewRow();
-                dr[0] = USERSUPPLIEDBANK;
-                // The placeholder row has only column 0 set. Sorting by Name places it among the
+                dr[(int)BankCols.NAME] = USERSUPPLIEDBANK;
+                // The placeholder row has only the Name column set. Sorting by Name places it among the
                 // real banks.
                 dtBanks.Rows.Add(dr);
                 _dvBanks = new DataView(dtBanks);

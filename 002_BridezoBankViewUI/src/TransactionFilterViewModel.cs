@@ -741,8 +741,8 @@ namespace Bridezo.BankViewUI
         }
 
         /// <summary>
-        /// Reads the last column as the checkbox and column 8 as the account ID, across all table
-        /// rows regardless of any row filter. A DBNull in the checkbox column would fail the cast.
+        /// Reads the last column as the checkbox and the AccountID column as the account ID, across
+        /// all table rows regardless of any row filter. A DBNull in the checkbox column would fail the cast.
         /// </summary>
         List<int> GetSelectedAccountIDs(DataView dv)
         {
@@ -752,7 +752,7 @@ namespace Bridezo.BankViewUI
             List<int> lacctids = new List<int>();
             foreach (DataRow dr in dt.Rows)
             {
-                if ((bool)dr[selcolidx]) { lacctids.Add(System.Convert.ToInt32(dr[8])); }
+                if ((bool)dr[selcolidx]) { lacctids.Add(System.Convert.ToInt32(dr[(int)AccountCols.ACCOUNT_ID])); }
             }
             return lacctids;
         }
