@@ -1136,7 +1136,7 @@ namespace Bridezo.BankView
                 HttpWebRequest httpWebRequest = (HttpWebRequest) WebRequest.Create(url);
                 byte[] requestBytes = System.Text.Encoding.ASCII.GetBytes(content);
                 httpWebRequest.Method = method;
-                httpWebRequest.ContentLength = (long) requestBytes.Length;
+                httpWebRequest.ContentLength = requestBytes.Length;
                 httpWebRequest.ContentType = @"application/x-ofx";
                 httpWebRequest.ServicePoint.Expect100Continue = false;
                 httpWebRequest.Timeout = 5000;

@@ -600,7 +600,7 @@ namespace Bridezo.BankViewUI
                 // import.
                 if (!ap.IsActive || bnk.ofxfail == "1") { continue; }
                 // Are there already transactions?
-                object[][] retVals = (object[][])_dbm.GetLatestTransactionBalanceAndDate(ap);
+                object[][] retVals = _dbm.GetLatestTransactionBalanceAndDate(ap);
                 // An empty result means no stored transactions, so the account gets a row with
                 // both dates set to now. Only four values are given, so Balance stays null, which
                 // its column allows.
